@@ -7,6 +7,8 @@ namespace Nexus.Protocol.HiveSync
 		/// initiator.
 		/// </summary>
 		DISPLAY = 100,
+		DB_READY_TO_SYNC = 101,
+		ALERT_104_READY_TO_SYNC = 104,
 
 		TWO_WAY = 200,
 		SLOW = 201,

@@ -60,7 +60,20 @@ namespace Nexus.Protocol.HiveSync
 		public const string TAG_DEVICE_ID				= "DeviceID";
 		public const string TAG_DEVICE_MODEL			= "DeviceModel";
 		public const string TAG_DEVICE_SN				= "DeviceSN";
-		
+
+		// how elementRepresentation writes a tag
+		public const int ELEMENT_START					= 0;
+		public const int ELEMENT_END					= 1;
+		public const int ELEMENT_COMPACT				= 2;
+
+		// data-block types, above 240 as BinDocument reads them
+		public const byte TYPE_UNSIGNED_BYTE			= 0xF1;
+		public const byte TYPE_BOOLEAN_FALSE			= 0xF2;
+		public const byte TYPE_CHAR						= 0xF3;
+		public const byte TYPE_UNSIGNED_SHORT			= 0xF4;
+		public const byte TYPE_UNSIGNED_INT				= 0xF5;
+		public const byte TYPE_CSTRING					= 0xF6;
+		public const byte TYPE_BINARY					= 0xF7;
 
 		// binary tags
 		private static Hashtable tags_hash;

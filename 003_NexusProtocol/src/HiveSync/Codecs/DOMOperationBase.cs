@@ -12,6 +12,10 @@ namespace Nexus.Protocol.HiveSync.Codecs
     {
         private readonly int _codePage;
 
+        public const int START = Constants.ELEMENT_START;
+        public const int END = Constants.ELEMENT_END;
+        public const int SINGLE = Constants.ELEMENT_COMPACT;
+
         public abstract IElement toElement(byte[] aMessage, string strElementName);
         public abstract IElement toElement(Stream stream, string strElementName);
 

@@ -1,0 +1,7 @@
+namespace Nexus.Core.Security
+{
+	public interface ICredential
+	{
+		User getUser();
+	}
+}
