@@ -582,8 +582,8 @@ namespace Fenrovo.Nexus
                     // be inserted; any other LUID is tried as an update first.
                     if (item.Meta.LUID > Int32.MinValue) {
                         switch (item.Meta.Action) {
-                            case ReqClientAction.Update:
-                            case ReqClientAction.Insert:
+                            case ReqClientAction.UPDATE:
+                            case ReqClientAction.INSERT:
                                 // The data is copied before the update so the insert fallback gets
                                 // its own array.
                                 byte[] bitmp = new byte[item.Data.Value.Count()];
@@ -605,7 +605,7 @@ namespace Fenrovo.Nexus
                                    newItemList.Add(new Item(newMeta, null));
                                }
                                break;
-                            case ReqClientAction.Delete:
+                            case ReqClientAction.DELETE:
                                SqlHelperInstance.ExecuteDelete(tableName, item.Meta.LUID);
                                break;
                         }
@@ -613,7 +613,7 @@ namespace Fenrovo.Nexus
                     else {
                        // A delete for an item with no local row has nothing to remove and is
                        // skipped.
-                       if (item.Meta.Action != ReqClientAction.Delete) {
+                       if (item.Meta.Action != ReqClientAction.DELETE) {
                           Meta newMeta = new Meta();
                             Int32 ret = SqlHelperInstance.ExecuteInsert(tableName, item.Data.Value);
                             if (ret == -1) {

@@ -18,7 +18,7 @@ using Android.Runtime;
 using Android.Telephony;
 using Android.Views;
 using Android.Widget;
-using Java.Io;
+using Java.IO;
 using Java.Util;
 using Nexus.Client;
 using Fenrovo.Nexus.Providers;
