@@ -70,8 +70,11 @@ namespace Fenrovo.Nexus {
 			// aapt resource value: 0x7f020009
 			public const int Info = 2130837513;
 			
+			// aapt resource value: 0x7f02000c
+			public const int icon = 2130837516;
+			
 			// aapt resource value: 0x7f02000a
-			public const int Nexus = 2130837514;
+			public const int nexus = 2130837514;
 			
 			// aapt resource value: 0x7f02000b
 			public const int NexusSplash = 2130837515;
@@ -86,38 +89,68 @@ namespace Fenrovo.Nexus {
 		
 		public class Id {
 			
+			// aapt resource value: 0x7f06001d
+			public const int clientLocation = 2131099677;
+			
+			// aapt resource value: 0x7f060020
+			public const int compression = 2131099680;
+			
+			// aapt resource value: 0x7f060023
+			public const int connections = 2131099683;
+			
+			// aapt resource value: 0x7f060024
+			public const int export = 2131099684;
+			
+			// aapt resource value: 0x7f06001e
+			public const int language = 2131099678;
+			
+			// aapt resource value: 0x7f06001f
+			public const int mobileApp = 2131099679;
+			
+			// aapt resource value: 0x7f06001b
+			public const int password = 2131099675;
+			
 			// aapt resource value: 0x7f060006
-			public const int Spinner = 2131099654;
+			public const int progressBar = 2131099654;
+			
+			// aapt resource value: 0x7f060021
+			public const int retries = 2131099681;
+			
+			// aapt resource value: 0x7f060022
+			public const int retryInterval = 2131099682;
+			
+			// aapt resource value: 0x7f06001c
+			public const int serverLocation = 2131099676;
 			
 			// aapt resource value: 0x7f060005
-			public const int SyncButton = 2131099653;
+			public const int syncButton = 2131099653;
 			
 			// aapt resource value: 0x7f060004
-			public const int _cmbServerConnections = 2131099652;
+			public const int serverConnections = 2131099652;
 			
 			// aapt resource value: 0x7f060002
 			public const int add = 2131099650;
 			
 			// aapt resource value: 0x7f060010
-			public const int deleteApp = 2131099664;
+			public const int menu_settings = 2131099664;
 			
 			// aapt resource value: 0x7f060011
-			public const int deleteDb = 2131099665;
+			public const int menu_log = 2131099665;
 			
 			// aapt resource value: 0x7f060014
-			public const int help = 2131099668;
+			public const int menu_about = 2131099668;
 			
 			// aapt resource value: 0x7f06000f
-			public const int importConfig = 2131099663;
+			public const int menu_importCfg = 2131099663;
 			
 			// aapt resource value: 0x7f060001
-			public const int label = 2131099649;
+			public const int AboutLabel = 2131099649;
 			
 			// aapt resource value: 0x7f06000a
 			public const int lblreceived = 2131099658;
 			
 			// aapt resource value: 0x7f06000c
-			public const int lblrssi = 2131099660;
+			public const int lblRssi = 2131099660;
 			
 			// aapt resource value: 0x7f060008
 			public const int lblsent = 2131099656;
@@ -135,25 +168,25 @@ namespace Fenrovo.Nexus {
 			public const int received = 2131099659;
 			
 			// aapt resource value: 0x7f06000d
-			public const int rssi = 2131099661;
+			public const int textRssi = 2131099661;
 			
 			// aapt resource value: 0x7f060015
 			public const int save = 2131099669;
 			
 			// aapt resource value: 0x7f060012
-			public const int sendDb = 2131099666;
+			public const int menu_db = 2131099666;
 			
 			// aapt resource value: 0x7f060009
 			public const int sent = 2131099657;
 			
 			// aapt resource value: 0x7f06000e
-			public const int settings = 2131099662;
+			public const int menu_help = 2131099662;
 			
 			// aapt resource value: 0x7f060007
 			public const int status = 2131099655;
 			
 			// aapt resource value: 0x7f060003
-			public const int textViewAvailableConnections = 2131099651;
+			public const int availableConnections = 2131099651;
 			
 			// aapt resource value: 0x7f060018
 			public const int tvLocation = 2131099672;
@@ -162,7 +195,10 @@ namespace Fenrovo.Nexus {
 			public const int tvName = 2131099670;
 			
 			// aapt resource value: 0x7f060013
-			public const int updateClient = 2131099667;
+			public const int menu_update = 2131099667;
+			
+			// aapt resource value: 0x7f06001a
+			public const int user = 2131099674;
 			
 			static Id() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
@@ -175,7 +211,7 @@ namespace Fenrovo.Nexus {
 		public class Layout {
 			
 			// aapt resource value: 0x7f030000
-			public const int AboutActivity = 2130903040;
+			public const int About = 2130903040;
 			
 			// aapt resource value: 0x7f030001
 			public const int ApkPackageAppNames = 2130903041;
@@ -199,10 +235,10 @@ namespace Fenrovo.Nexus {
 			public const int Language = 2130903047;
 			
 			// aapt resource value: 0x7f030008
-			public const int MainActivity = 2130903048;
+			public const int Main = 2130903048;
 			
 			// aapt resource value: 0x7f030009
-			public const int MainMenu = 2130903049;
+			public const int Menu = 2130903049;
 			
 			// aapt resource value: 0x7f03000a
 			public const int MobileApp = 2130903050;
@@ -219,6 +255,9 @@ namespace Fenrovo.Nexus {
 			// aapt resource value: 0x7f03000e
 			public const int ServerConnectionsDialog = 2130903054;
 			
+			// aapt resource value: 0x7f030010
+			public const int Settings = 2130903056;
+			
 			// aapt resource value: 0x7f03000f
 			public const int SettingsHeaders = 2130903055;
 			
@@ -232,8 +271,26 @@ namespace Fenrovo.Nexus {
 		
 		public class String {
 			
+			// aapt resource value: 0x7f040062
+			public const int InvalidNumber = 2130968674;
+			
+			// aapt resource value: 0x7f04005d
+			public const int UpdateInProgress = 2130968669;
+			
+			// aapt resource value: 0x7f04005e
+			public const int UpdatedMsg = 2130968670;
+			
+			// aapt resource value: 0x7f04005f
+			public const int exportConfig = 2130968671;
+			
+			// aapt resource value: 0x7f040061
+			public const int settingsExported = 2130968673;
+			
+			// aapt resource value: 0x7f040060
+			public const int settingsSaved = 2130968672;
+			
 			// aapt resource value: 0x7f040013
-			public const int AboutForm_Version = 2130968595;
+			public const int version = 2130968595;
 			
 			// aapt resource value: 0x7f040001
 			public const int ApplicationName = 2130968577;
@@ -242,7 +299,7 @@ namespace Fenrovo.Nexus {
 			public const int ClientApplication_DeclinedSession = 2130968606;
 			
 			// aapt resource value: 0x7f040015
-			public const int ClientApplication_OutOfMemory = 2130968597;
+			public const int OutOfMemoryTryAgain = 2130968597;
 			
 			// aapt resource value: 0x7f040014
 			public const int ClientApplication_SyncSucceeded = 2130968596;
@@ -254,7 +311,7 @@ namespace Fenrovo.Nexus {
 			public const int ClientApplication_UpdateWarning = 2130968649;
 			
 			// aapt resource value: 0x7f040010
-			public const int ConfirmExit = 2130968592;
+			public const int ExitNexus = 2130968592;
 			
 			// aapt resource value: 0x7f040012
 			public const int ExitWithoutSaveSettings = 2130968594;
@@ -269,16 +326,16 @@ namespace Fenrovo.Nexus {
 			public const int InvalidUsername = 2130968656;
 			
 			// aapt resource value: 0x7f04001a
-			public const int MainForm_DeleteAppConfirmation = 2130968602;
+			public const int DeleteConfirmationMessage = 2130968602;
 			
 			// aapt resource value: 0x7f04001b
-			public const int MainForm_DeleteAppConfirmation2 = 2130968603;
+			public const int DeleteConfirmationMessage2 = 2130968603;
 			
 			// aapt resource value: 0x7f04001d
-			public const int MainForm_NoDbWarning = 2130968605;
+			public const int ExistingDatabaseVerificationMessage = 2130968605;
 			
 			// aapt resource value: 0x7f04001c
-			public const int MainForm_SendDbConfirmation = 2130968604;
+			public const int SendConfirmationMessage = 2130968604;
 			
 			// aapt resource value: 0x7f040047
 			public const int MainForm_UpdateSucceeded = 2130968647;
@@ -335,7 +392,7 @@ namespace Fenrovo.Nexus {
 			public const int cancel = 2130968590;
 			
 			// aapt resource value: 0x7f040045
-			public const int cannotSyncHermesRunning = 2130968645;
+			public const int TryLater = 2130968645;
 			
 			// aapt resource value: 0x7f040032
 			public const int clientLocation = 2130968626;
@@ -368,28 +425,28 @@ namespace Fenrovo.Nexus {
 			public const int delete = 2130968619;
 			
 			// aapt resource value: 0x7f040003
-			public const int deleteApp = 2130968579;
+			public const int DeleteApplicationAndData = 2130968579;
 			
 			// aapt resource value: 0x7f040004
 			public const int deleteDb = 2130968580;
 			
 			// aapt resource value: 0x7f040006
-			public const int deleteHermes = 2130968582;
+			public const int DeleteHermesAndData = 2130968582;
 			
 			// aapt resource value: 0x7f040005
-			public const int deleteRTM = 2130968581;
+			public const int DeleteRtmAndData = 2130968581;
 			
 			// aapt resource value: 0x7f04002a
 			public const int edit = 2130968618;
 			
 			// aapt resource value: 0x7f040044
-			public const int errorCreatingFolder = 2130968644;
+			public const int FolderCreationNotificationMessage = 2130968644;
 			
 			// aapt resource value: 0x7f04003b
 			public const int exitMessage = 2130968635;
 			
 			// aapt resource value: 0x7f04004d
-			public const int externalConfigMissing = 2130968653;
+			public const int ConfigImportErrorMsgFile = 2130968653;
 			
 			// aapt resource value: 0x7f040040
 			public const int extraSettings = 2130968640;
@@ -398,7 +455,7 @@ namespace Fenrovo.Nexus {
 			public const int importConfig = 2130968651;
 			
 			// aapt resource value: 0x7f04001f
-			public const int initialize = 2130968607;
+			public const int InitializeLogMessage = 2130968607;
 			
 			// aapt resource value: 0x7f040039
 			public const int language = 2130968633;
@@ -407,7 +464,7 @@ namespace Fenrovo.Nexus {
 			public const int languageDesc = 2130968634;
 			
 			// aapt resource value: 0x7f04004c
-			public const int loadSettings = 2130968652;
+			public const int ConfigConfirmationMsg = 2130968652;
 			
 			// aapt resource value: 0x7f040002
 			public const int menu_help = 2130968578;
@@ -434,10 +491,10 @@ namespace Fenrovo.Nexus {
 			public const int nameDesc = 2130968615;
 			
 			// aapt resource value: 0x7f04000d
-			public const int no = 2130968589;
+			public const int No = 2130968589;
 			
 			// aapt resource value: 0x7f04000b
-			public const int ok = 2130968587;
+			public const int Ok = 2130968587;
 			
 			// aapt resource value: 0x7f04002d
 			public const int password = 2130968621;
@@ -488,10 +545,10 @@ namespace Fenrovo.Nexus {
 			public const int settingsLabel = 2130968585;
 			
 			// aapt resource value: 0x7f04004e
-			public const int settingsLoaded = 2130968654;
+			public const int ConfigImportMsg = 2130968654;
 			
 			// aapt resource value: 0x7f04004f
-			public const int settingsNotLoaded = 2130968655;
+			public const int ConfigImportErrorMsg = 2130968655;
 			
 			// aapt resource value: 0x7f040024
 			public const int signal = 2130968612;
@@ -509,7 +566,7 @@ namespace Fenrovo.Nexus {
 			public const int userDesc = 2130968622;
 			
 			// aapt resource value: 0x7f04000c
-			public const int yes = 2130968588;
+			public const int Yes = 2130968588;
 			
 			static String() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO;
-using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 
 using Nexus.Protocol.HiveSync;
@@ -23,12 +22,6 @@ namespace Fenrovo.Nexus
         const string NexusDataTable = "__NexusData";
         const string ChangesTable   = "__NexusChanges";
         const int    CodePage       = 65001;
-
-        /// <summary>
-        /// A SQLite type name as the server sends it: words with an optional size, e.g.
-        /// "INTEGER", "VARCHAR (50)" or "DECIMAL(10,2)"; empty for a column without a type.
-        /// </summary>
-        static readonly Regex TypeName = new Regex (@"^\s*([A-Za-z_]\w*(\s+[A-Za-z_]\w*)*\s*(\(\s*[+-]?\d+\s*(,\s*[+-]?\d+\s*)?\))?)?\s*$");
 
         #endregion
 
@@ -196,11 +189,7 @@ namespace Fenrovo.Nexus
         {
             List<string> definitions = new List<string> ();
             foreach (Item column in columns) {
-                string type = column.Meta.Type ?? "";
-                if (!TypeName.IsMatch (type)) {
-                    throw new ArgumentException (string.Format ("Column {0}.{1}: invalid type '{2}'", table, column.Meta.Name, type));
-                }
-                definitions.Add ((Quote (column.Meta.Name) + " " + type.Trim ()).Trim ());
+                definitions.Add ((Quote (column.Meta.Name) + " " + column.Meta.Type).Trim ());
             }
             Execute (string.Format ("CREATE TABLE IF NOT EXISTS {0} ({1})", Quote (table), string.Join (", ", definitions)));
             Execute ("CREATE TABLE IF NOT EXISTS " + ChangesTable + " (TableName TEXT NOT NULL, LUID INTEGER NOT NULL, Action INTEGER NOT NULL, PRIMARY KEY (TableName, LUID))");
