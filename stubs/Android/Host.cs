@@ -43,6 +43,7 @@ namespace Android
             Host.TaskStarted();
             ThreadPool.UnsafeQueueUserWorkItem(_ =>
             {
+                Host.TaskRunning();
                 try { TryExecuteTask(task); }
                 finally { Host.TaskEnded(); }
             }, null);
@@ -96,7 +97,7 @@ namespace Android
         // ---- the UI thread, its queue and the task count ----
         static readonly object Gate = new object();
         static readonly Queue<Action> UiQueue = new Queue<Action>();
-        static int _tasks;
+        static int _tasks, _queued;
         static Thread UiThread;
         public static readonly CountingScheduler Scheduler = new CountingScheduler();
 
@@ -104,7 +105,12 @@ namespace Android
 
         public static void TaskStarted()
         {
-            lock (Gate) _tasks++;
+            lock (Gate) { _tasks++; _queued++; }
+        }
+
+        public static void TaskRunning()
+        {
+            lock (Gate) { _queued--; Monitor.PulseAll(Gate); }
         }
 
         public static void TaskEnded()
@@ -134,9 +140,12 @@ namespace Android
                 throw new AppCrashException(task.Exception.InnerException);
         }
 
-        /// <summary>Runs the queued UI actions until the queue is empty.</summary>
+        /// <summary>Lets the tasks queued so far start, then runs the queued UI actions until the queue is empty.</summary>
         public static void Drain()
         {
+            lock (Gate)
+                while (_queued > 0)
+                    Monitor.Wait(Gate, 100);
             while (true)
             {
                 Action next;
