@@ -32,7 +32,7 @@ namespace Nexus.Tests
             public INexusClientApplication App { get { return (INexusClientApplication)GetTransparentProxy(); } }
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Mono.Data.Sqlite;
 using Xunit;
@@ -47,7 +45,7 @@ namespace Nexus.Tests
                 }
                 if (clientVersion != null)
                     File.AppendAllText(Path.Combine(Data, "server.config"), "\nClientVersion=" + clientVersion + "\n");
-                int port = FreePort();
+                int port = ClientTests.FreePort();
                 Url = "http://127.0.0.1:" + port + "/";
                 _process = Process.Start(new ProcessStartInfo("mono", Quote(exe) + " " + port + " " + Quote(Data)) { UseShellExecute = false, RedirectStandardOutput = true });
                 while (!_process.StandardOutput.ReadLine().Contains("listening")) { }
@@ -70,15 +68,6 @@ namespace Nexus.Tests
             string dir = Path.Combine(Path.GetTempPath(), "nexus-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
-        }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         /// <summary>
@@ -184,7 +173,7 @@ namespace Nexus.Tests
         [Fact]
         public void SyncErrorsAreShownAndLogged()
         {
-            string dev = NewDevice("http://127.0.0.1:" + FreePort() + "/");
+            string dev = NewDevice("http://127.0.0.1:" + ClientTests.FreePort() + "/");
             Assert.Contains("dialog: \"No server answered.", Run(dev, "tap syncButton\nwait\n"));
             Assert.Contains("No server answered.", File.ReadAllText(Path.Combine(dev, "sdcard/NexusErrors.txt")));
 
@@ -203,7 +192,7 @@ namespace Nexus.Tests
             Assert.Contains("Main finished (the launched activity): result Ok", screens);
             Assert.DoesNotContain("Error", screens);
 
-            screens = Run(NewDevice("http://127.0.0.1:" + FreePort() + "/"), "wait\npress positive\n", "Command=Refresh");
+            screens = Run(NewDevice("http://127.0.0.1:" + ClientTests.FreePort() + "/"), "wait\npress positive\n", "Command=Refresh");
             Assert.Contains("Main finished (the launched activity): result Ok, Intent Error=No server answered.", screens);
         }
 
@@ -290,7 +279,7 @@ namespace Nexus.Tests
         [Fact]
         public void BackKeyAsksToExitUnlessATaskRuns()
         {
-            string dev = NewDevice("http://127.0.0.1:" + FreePort() + "/", retryInterval: 2);
+            string dev = NewDevice("http://127.0.0.1:" + ClientTests.FreePort() + "/", retryInterval: 2);
             string screens = Run(dev, "tap syncButton\nback\nwait\npress positive\nback\npress positive\n");
             Assert.Equal(2, screens.Split(new[] { "Do you want to exit Nexus?" }, StringSplitOptions.None).Length);
             Assert.Contains("Main finished (the launched activity): result Ok", screens);
@@ -299,7 +288,7 @@ namespace Nexus.Tests
         [Fact]
         public void RotationDuringATaskKeepsTheOrientation()
         {
-            string dev = NewDevice("http://127.0.0.1:" + FreePort() + "/", retryInterval: 2);
+            string dev = NewDevice("http://127.0.0.1:" + ClientTests.FreePort() + "/", retryInterval: 2);
             string screens = Run(dev, "tap syncButton\nrotate\n");
             string rotated = screens.Substring(screens.LastIndexOf("> rotate"));
             Assert.Contains("[Main \"Nexus\"] portrait", rotated);
