@@ -133,7 +133,7 @@ namespace Nexus.Tests
         string SyncedDevice()
         {
             string dev = NewDevice(_server.Url);
-            string screens = Run(dev, "tap syncButton\nwait\npress positive\ninstall yes\n");
+            string screens = Run(dev, "tap syncButton\nwait\ninstall yes\npress positive\n");
             Assert.Contains("installed fenrovo.hermes", screens);
             return dev;
         }
@@ -155,7 +155,7 @@ namespace Nexus.Tests
         public void FirstSyncInstallsThenLaterSyncExchangesChanges()
         {
             string dev = NewDevice(_server.Url);
-            string screens = Run(dev, "tap syncButton\nwait\npress positive\ninstall yes\n");
+            string screens = Run(dev, "tap syncButton\nwait\ninstall yes\npress positive\n");
             Assert.Contains("dialog: \"Synchronisation succeeded\"", screens);
             Assert.Contains("install file://" + dev + "/sdcard/hermes.apk (fenrovo.hermes 3.2", screens);
             string synced = screens.Substring(screens.IndexOf("> wait"));
