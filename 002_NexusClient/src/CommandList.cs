@@ -9,17 +9,14 @@ namespace Nexus.Client
     public class CommandList : IEnumerable
     {
         private readonly ArrayList _commands = new ArrayList();
-        private readonly bool _responses;
 
         /// <summary>
-        /// A list of responses holds commands whose CmdID is the RefID of the request they answer.
+        /// A list of responses holds commands whose CmdID is the RefID of the request they answer,
+        /// so both kinds are found by LocateById alike.
         /// </summary>
         public CommandList(bool responses)
         {
-            _responses = responses;
         }
-
-        public bool IsResponses { get { return _responses; } }
 
         public bool IsEmpty()
         {
