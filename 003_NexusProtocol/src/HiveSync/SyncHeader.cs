@@ -101,6 +101,10 @@ namespace Nexus.Protocol.HiveSync
         /// Gets the platform name.
         /// </summary>
         public string Platform { get { return m_strPlatform; } }
+        /// <summary>
+        /// Gets the device identifier.
+        /// </summary>
+        public string DeviceID { get { return m_strDeviceID; } }
 
         #endregion
         /// <summary>

@@ -141,13 +141,9 @@ namespace Nexus.Server
 
 				BinaryCodec codec = new BinaryCodec(iCodePage);
 				Message msg;
-				string strDeviceID;
 				try
 				{
 					msg = (Message)codec.DecodeMessage(abBody);
-					// SyncHeader keeps DeviceID to itself: read it from the element tree
-					DOMOperationImpl dom = new DOMOperationImpl(iCodePage);
-					strDeviceID = dom.extractElementText(dom.extractElement(dom.toElement(abBody, Constants.TAG_HIVESYNC), Constants.TAG_HEADER, true), Constants.TAG_DEVICE_ID, false);
 				}
 				catch (Exception ex)
 				{
@@ -155,7 +151,7 @@ namespace Nexus.Server
 					return;
 				}
 
-				Message answer = conversation.Answer(msg, strDeviceID);
+				Message answer = conversation.Answer(msg, msg.Header.DeviceID);
 				MemoryStream ms = new MemoryStream();
 				codec.WriteMessageToStream(answer, ms);
 				byte[] abAnswer = ms.ToArray();
