@@ -168,6 +168,11 @@ namespace Nexus.Tests
             Assert.Contains("dialog: \"Synchronisation succeeded\"", Run(dev, "tap syncButton\nwait\n"));
             Assert.Equal("Oslo", Scalar(Path.Combine(_server.Data, "server.db"), "SELECT City FROM Customers WHERE Name = 'Alpha Traders'"));
             Assert.Equal("Rome", Scalar(Db(dev), "SELECT City FROM Customers WHERE Name = 'Cedar & Sons'"));
+
+            // the row that came from the server is not Put back: no change on the server follows
+            object seq = Scalar(Path.Combine(_server.Data, "server.db"), "SELECT N FROM __Nexus_Seq");
+            Assert.Contains("dialog: \"Synchronisation succeeded\"", Run(dev, "tap syncButton\nwait\n"));
+            Assert.Equal(seq, Scalar(Path.Combine(_server.Data, "server.db"), "SELECT N FROM __Nexus_Seq"));
         }
 
         [Fact]

@@ -37,20 +37,27 @@ namespace Nexus.Tests
         }
 
         [Fact]
-        public void RowsAreInsertedUpdatedDeletedAndTheirChangesTracked()
+        public void OwnWritesLeaveNoMarkAndTheDevicesChangesAreTracked()
         {
-            using (var sql = new SqlHelper(NewDatabase()))
+            string cs = NewDatabase();
+            using (var sql = new SqlHelper(cs))
+            using (var app = new SqliteConnection(cs))
             {
                 sql.CreateTable("Orders", new[] { Column("Customer", "TEXT"), Column("Amount", "INTEGER") });
                 int a = sql.ExecuteInsert("Orders", Row("Ann", 5));
                 int b = sql.ExecuteInsert("Orders", Row("Bob", null));
-                sql.ExecuteCommit("Orders");
+                int d = sql.ExecuteInsert("Orders", Row("Dan", 1));
+                Assert.Equal(1, sql.ExecuteUpdate("Orders", Row("Ann", 6), a));
+                Assert.Equal(0, sql.ExecuteUpdate("Orders", Row("Nobody", 1), 999));
+                sql.ExecuteDelete("Orders", d);
                 Assert.Empty(sql.ExecuteSelect("Orders", true));
 
-                Assert.Equal(1, sql.ExecuteUpdate("Orders", Row("Ann", 7), a));
-                Assert.Equal(0, sql.ExecuteUpdate("Orders", Row("Nobody", 1), 999));
-                int c = sql.ExecuteInsert("Orders", Row("Cid", 3));
-                sql.ExecuteDelete("Orders", b);
+                // the mobile application writes the same file through a connection of its own
+                app.Open();
+                var cmd = app.CreateCommand();
+                cmd.CommandText = "UPDATE Orders SET Amount = 7 WHERE rowid = " + a + "; INSERT INTO Orders VALUES ('Cid', 3); DELETE FROM Orders WHERE rowid = " + b
+                    + "; SELECT rowid FROM Orders WHERE Customer = 'Cid'";
+                int c = Convert.ToInt32(cmd.ExecuteScalar());
 
                 var changed = sql.ExecuteSelect("Orders", true);
                 Assert.Equal(new[] { ReqClientAction.UPDATE, ReqClientAction.DELETE, ReqClientAction.INSERT },

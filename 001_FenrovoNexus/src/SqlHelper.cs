@@ -244,7 +244,8 @@ namespace Fenrovo.Nexus
         }
 
         /// <summary>
-        /// Inserts a row (values in column order) and returns its new LUID.
+        /// Inserts a row (values in column order) and returns its new LUID. This and the other
+        /// writes of rows from the server leave no change mark.
         /// </summary>
         public int ExecuteInsert (string table, byte[] rowData)
         {
@@ -257,7 +258,7 @@ namespace Fenrovo.Nexus
             }
             Execute (string.Format ("INSERT INTO {0} ({1}) VALUES ({2})", Quote (table), string.Join (", ", names), string.Join (", ", parameters)), values);
             using (SqliteCommand command = GetLastInsertCmd ()) {
-                return Convert.ToInt32 (command.ExecuteScalar ());
+                return Unmark (table, Convert.ToInt32 (command.ExecuteScalar ()));
             }
         }
 
@@ -276,7 +277,9 @@ namespace Fenrovo.Nexus
             object[] parameters = new object[values.Length + 1];
             values.CopyTo (parameters, 0);
             parameters[values.Length] = luid;
-            return Execute (string.Format ("UPDATE {0} SET {1} WHERE rowid = @p{2}", Quote (table), string.Join (", ", sets), values.Length), parameters);
+            int touched = Execute (string.Format ("UPDATE {0} SET {1} WHERE rowid = @p{2}", Quote (table), string.Join (", ", sets), values.Length), parameters);
+            Unmark (table, luid);
+            return touched;
         }
 
         /// <summary>
@@ -285,6 +288,17 @@ namespace Fenrovo.Nexus
         public void ExecuteDelete (string table, int luid)
         {
             Execute ("DELETE FROM " + Quote (table) + " WHERE rowid = @p0", luid);
+            Unmark (table, luid);
+        }
+
+        /// <summary>
+        /// Removes the change mark that one of these writes from the server left on the LUID's
+        /// row: only the rows changed on the device are sent back. Returns the LUID.
+        /// </summary>
+        int Unmark (string table, int luid)
+        {
+            Execute ("DELETE FROM " + ChangesTable + " WHERE TableName = @p0 AND LUID = @p1", table, luid);
+            return luid;
         }
 
         /// <summary>
