@@ -35,6 +35,7 @@ namespace Nexus.Tests
                 new PutCommand(3, new Meta { Name = "Orders" }, new ArrayList { row, new Item(new Meta { Name = "x" }, new Data("text")) }, false),
                 new ResultsCommand(4, new Meta { Name = "__Nexus_Tables" }, new ArrayList { new Item(null, new Data("Customers")) }, true),
                 new StatusCommand(5, StatusCode.ITEM_ADDED, "stored"),
+                new InstallCommand(6, null),
             };
             return new Message(header, new SyncBody(commands, true));
         }
@@ -50,7 +51,7 @@ namespace Nexus.Tests
             Assert.Equal("pässword", m.Header.Cred.getUser().Password);
             Assert.True(m.Body.Final);
             var c = m.Body.Commands;
-            Assert.Equal(5, c.Length);
+            Assert.Equal(6, c.Length);
             Assert.Equal(AlertCode.DB_READY_TO_SYNC, ((AlertCommand)c[0]).AlertCode);
             var sync = (SyncCommand)c[1];
             Assert.Equal(2, sync.CmdID);
@@ -72,6 +73,7 @@ namespace Nexus.Tests
             Assert.Equal(5, status.CmdID);
             Assert.Equal(StatusCode.ITEM_ADDED, status.Status);
             Assert.Equal("stored", status.Description);
+            Assert.Null(((InstallCommand)c[5]).Meta);
         }
 
         [Fact]
@@ -80,6 +82,7 @@ namespace Nexus.Tests
             byte[] bytes = Write(Sample());
             AssertSame((Message)Codec.DecodeMessage(bytes));
             AssertSame((Message)Codec.ReadMessageFromStream(new MemoryStream(bytes)));
+            Assert.Null(new DOMOperationImpl(65001).toElement(bytes, "HiveSync").Parent);
         }
 
         [Fact]
@@ -106,6 +109,7 @@ namespace Nexus.Tests
         {
             Assert.Equal(65001, MessagePackager.GetCodePageFromContentType("application/vnd.hivesync.bin"));
             Assert.Equal(1250, MessagePackager.GetCodePageFromContentType("application/vnd.hivesync.bin; charset=iso-8859-2"));
+            Assert.Equal(65001, MessagePackager.GetCodePageFromContentType("application/vnd.hivesync.bin; charset=utf-8"));
             Assert.ThrowsAny<ProtocolException>(() => MessagePackager.GetCodePageFromContentType("application/vnd.hivesync.bin; charset=klingon"));
             Assert.Equal("ITEM ADDED", StatusCode.getStatusDescription(StatusCode.ITEM_ADDED));
             Assert.Null(StatusCode.getStatusDescription(StatusCode.SYNC_COMPLETE));

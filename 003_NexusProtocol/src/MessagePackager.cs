@@ -20,11 +20,12 @@ namespace Nexus.Protocol
 
 		static MessagePackager()
 		{
-			_codePageMapping = new HybridDictionary(15);
+			_codePageMapping = new HybridDictionary(15, true);
 			_codePageMapping.Add(string.Empty, 1252);
 			_codePageMapping.Add("UTF8", 65001);
+			_codePageMapping.Add("UTF-8", 65001);
 			_codePageMapping.Add("UTF7", 65000);
-			_codePageMapping.Add("ASCII", 27001);
+			_codePageMapping.Add("ASCII", 20127);
 			_codePageMapping.Add("iso-8859-1", 1252);
 			_codePageMapping.Add("iso-8859-2", 1250);
 			_codePageMapping.Add("iso-8859-5", 1251);
@@ -54,16 +55,13 @@ namespace Nexus.Protocol
 		//
         public static int GetCodePageFromContentType(String contentType)
         {
-            string sCharset;
+            string sCharset = "UTF8";
 
             string[] params1 = contentType.Split(";".ToCharArray());
-            if (params1.Length == 2)
+            for (int i = 1; i < params1.Length; i++)
             {
-                sCharset = params1[1].Trim().Substring(8);
-            }
-            else
-            {
-                sCharset = "UTF8";
+                if (params1[i].Trim().StartsWith("charset=", StringComparison.OrdinalIgnoreCase))
+                    sCharset = params1[i].Trim().Substring(8);
             }
 
             if (_codePageMapping[sCharset] == null)

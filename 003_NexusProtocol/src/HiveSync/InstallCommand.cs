@@ -16,13 +16,19 @@ namespace Nexus.Protocol.HiveSync {
 			m_meta = meta;
 		}
 
-		public InstallCommand(DOMOperationBase helper, IElement eParent) : this(Util.extractCommandId(helper, eParent, true), Util.extractMeta(helper, eParent, true))
+		public InstallCommand(DOMOperationBase helper, IElement eParent) : this(Util.extractCommandId(helper, eParent, true), Util.extractMeta(helper, eParent, false))
 		{
 		}
 
 		public override string Name {
 			get {
 				return COMMAND_NAME;
+			}
+		}
+
+		public Meta Meta {
+			get {
+				return m_meta;
 			}
 		}
 

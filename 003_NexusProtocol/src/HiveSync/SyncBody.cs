@@ -49,7 +49,7 @@ namespace Nexus.Protocol.HiveSync
 				}
 				// Any command whose Name is not in ALLOWED_COMMANDS is rejected when the body is
 				// built.
-				if (ALLOWED_COMMANDS.IndexOf(ac.Name) < 0)
+				if (ALLOWED_COMMANDS.IndexOf(":" + ac.Name + ":") < 0)
 					throw new RepresentationException("command array contains the wrong command: " + ac.Name);
 			}
 			m_bFinal = bFinal;

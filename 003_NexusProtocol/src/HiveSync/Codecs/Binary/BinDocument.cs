@@ -132,7 +132,7 @@ namespace Nexus.Protocol.HiveSync.Codecs.Binary
 				int read = fuckedUpStream.Read(array, total, remaining);
 				if (read == 0)
 				{
-					return total;
+					throw new DOMException("The stream ended before the element's data");
 				}
 				total += read;
 				remaining -= read;

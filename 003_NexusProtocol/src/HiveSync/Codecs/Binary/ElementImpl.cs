@@ -24,7 +24,7 @@ namespace Nexus.Protocol.HiveSync.Codecs.Binary
 
         public object Value { get { return m_oElement.Data; } }
 
-        public IElement Parent { get { return new ElementImpl(m_oElement.Parent); } }
+        public IElement Parent { get { return m_oElement.Parent == null ? null : new ElementImpl(m_oElement.Parent); } }
 
         public ICollection Children
         {
