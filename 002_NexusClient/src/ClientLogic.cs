@@ -747,7 +747,7 @@ namespace Nexus.Client
                     if (fs == null)
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(fullFileName));
-                        fs = new FileInfo(fullFileName).Create();  
+                        fs = c.Meta.Offset > 0 ? new FileStream(fullFileName, FileMode.Append) : new FileInfo(fullFileName).Create();
                     }
                     
                     fs.Write(i.Data.Value, 0 , i.Data.Value.Length);
@@ -781,7 +781,7 @@ namespace Nexus.Client
 
             Meta mt = new Meta();
             mt.Name = m_oClientApp.ApplicationName;
-            mt.Offset = 0;
+            mt.Offset = c.Meta.Offset + r.Items.Length;
             m_aCmdsOut.Delete(c);
             m_aCmdsOut.Add(new InstallCommand(++cmdId, mt));
             return;
@@ -791,6 +791,8 @@ namespace Nexus.Client
         {
             if ((c.Meta.SyncMode & SyncType.FILE_TRANSFER) == SyncType.FILE_TRANSFER)
             {
+                if (!IsInsideFolder(m_oClientApp.ApplicationFolder, System.IO.Path.Combine(m_oClientApp.ApplicationFolder, c.Meta.Type)))
+                    throw new Exception("Invalid file name " + c.Meta.Type);
                 if (fti == null)
                     fti = FileTransferInfo.CreateForUpload();
                 fti.FromItemArray(r.Items);

@@ -205,7 +205,7 @@ namespace Nexus.Server
 			if (bApp)
 				items.Add(NamedItem("AppName", strFile));
 			items.Add(NamedItem("AppVer", bApp ? m_oConfig.AppVersion : m_oConfig.ClientVersion));
-			// the whole file in one Results: the client creates the file anew for each Results
+			// the whole file in one Results
 			using (FileTransferInfo fti = FileTransferInfo.CreateForDownload(Path.Combine(m_strDataFolder, strFile)))
 				items.AddRange(fti.ToItemArray());
 			s.Steps.Add("Install");
