@@ -182,6 +182,11 @@ namespace Nexus.Tests
             Assert.Contains("dialog: \"No server answered.", Run(dev, "tap syncButton\nwait\n"));
             Assert.Contains("No server answered.", File.ReadAllText(Path.Combine(dev, "sdcard/NexusErrors.txt")));
 
+            // an error log that cannot be written still lets the error show
+            dev = NewDevice("http://127.0.0.1:" + ClientTests.FreePort() + "/");
+            Directory.CreateDirectory(Path.Combine(dev, "sdcard/NexusErrors.txt"));
+            Assert.Contains("dialog: \"No server answered.", Run(dev, "tap syncButton\nwait\n"));
+
             Assert.Contains("dialog: \"The server refused the user.", Run(NewDevice(_server.Url, user: "intruder"), "tap syncButton\nwait\n"));
 
             string screen = Run(NewDevice(_server.Url, connections: ""), "tap syncButton\nwait\n");
@@ -306,13 +311,15 @@ namespace Nexus.Tests
         public void SettingsProviderAnswersOtherAppsAndHoldsBackASync()
         {
             string dev = NewDevice(_server.Url);
-            string screens = Run(dev, "insert " + Provider + " SettingName=Color SettingValue=red\nupdate " + Provider + "/Color SettingValue=blue\n"
-                + "query " + Provider + "/7/Color\ndelete " + Provider + "/Color\nquery " + Provider + "\n");
-            Assert.Contains("inserted " + Provider + "/3", screens);
+            string screens = Run(dev, "insert " + Provider + " SettingName=Color SettingValue=red\n"
+                + "update " + Provider + "/Color SettingValue=blue where SettingValue='0' OR SettingValue='red'\n"
+                + "update " + Provider + " SettingValue=1 where SettingName='AppUseDB'\nquery " + Provider + "/3/Color\n"
+                + "delete " + Provider + "/Color where SettingValue='0' OR SettingValue='blue'\nquery " + Provider + "\n");
+            Assert.Contains("inserted " + Provider + "/3/Color", screens);
             Assert.Contains("1 row(s) updated", screens);
             Assert.Contains("3 | Color | blue", screens);
             Assert.Contains("1 row(s) deleted", screens);
-            Assert.Contains("2 row(s)", screens);
+            Assert.Contains("2 row(s): _ID | SettingName | SettingValue\n    1 | AppUseDB | 1\n    2 | NexusUseDB | 0\n", screens);
 
             dev = SyncedDevice();
             Assert.Contains("The mobile application is using the database.", Run(dev, "update " + Provider + "/AppUseDB SettingValue=1\ntap syncButton\n"));

@@ -481,6 +481,7 @@ namespace Fenrovo.Nexus
             }
             catch (System.Exception ex) {
                 _ui.ShowError (ex.Message);
+                throw;
             }
         }
 
@@ -567,8 +568,7 @@ namespace Fenrovo.Nexus
             ArrayList newItemList = new ArrayList(items.Length);
             SqliteCommand getLastCmd;
             // All items go into one transaction: any failure rolls back the whole batch, shows the
-            // error and returns whatever was collected before the failure, so the caller may get a
-            // partial list for a batch that was not stored.
+            // error and is rethrown, so no new ids are returned for a batch that was not stored.
             try {
                 SqlHelperInstance.BeginTransaction ();
 
@@ -635,6 +635,7 @@ namespace Fenrovo.Nexus
             catch (System.Exception ex) {
                 SqlHelperInstance.RollbackTransaction ();
                 _ui.ShowError (ex.Message);
+                throw;
             }
 
             return newItemList;

@@ -681,7 +681,7 @@ namespace Fenrovo.Nexus
             }
             catch (Exception ex)
             {
-                _syncButton.Enabled = _cmbServerConnections.Enabled = true;
+                RunOnUiThread(() => _syncButton.Enabled = _cmbServerConnections.Enabled = true);
 
                 ShowError(ex.Message);
             }
@@ -768,7 +768,7 @@ namespace Fenrovo.Nexus
             }
             catch (Exception ex)
             {
-                _syncButton.Enabled = _cmbServerConnections.Enabled = true;
+                RunOnUiThread(() => _syncButton.Enabled = _cmbServerConnections.Enabled = true);
 
                 ShowError(ex.Message);
             }
@@ -977,7 +977,7 @@ namespace Fenrovo.Nexus
             try
             {
                 IList<ApplicationInfo> appInfoList = PackageManager.GetInstalledApplications(0);
-                return appInfoList.Any(ai => ai.PackageName.Contains(packageName));
+                return appInfoList.Any(ai => ai.PackageName == packageName);
             }
             catch (Exception ex)
             {
@@ -1402,7 +1402,7 @@ namespace Fenrovo.Nexus
 
                 if (!System.IO.File.Exists(logFullFileName))
                 {
-                    System.IO.File.Create(logFullFileName);
+                    System.IO.File.Create(logFullFileName).Close();
                 }
 
                 var buf = new BufferedWriter(new FileWriter(logFullFileName, true));
@@ -1430,7 +1430,7 @@ namespace Fenrovo.Nexus
 
                 if (!System.IO.File.Exists(logFullFileName))
                 {
-                    System.IO.File.Create(logFullFileName);
+                    System.IO.File.Create(logFullFileName).Close();
                 }
 
                 var buf = new BufferedWriter(new FileWriter(logFullFileName, true));
@@ -1442,7 +1442,7 @@ namespace Fenrovo.Nexus
             }
             catch (Exception ex)
             {
-                ShowError(ex.Message);
+                ShowInfo(ex.Message);
             }
         }
 

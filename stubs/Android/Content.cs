@@ -128,6 +128,11 @@ namespace Android.Content
             Values.RemoveAll(v => v.Key == key);
             Values.Add(new KeyValuePair<string, string>(key, value));
         }
+
+        public string GetAsString(string key)
+        {
+            return Values.FirstOrDefault(v => v.Key == key).Value;
+        }
     }
 
     /// <summary>Sends content:// URIs to the provider registered for their authority.</summary>

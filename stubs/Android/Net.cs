@@ -47,6 +47,11 @@ namespace Android.Net
             return new Uri(uriString);
         }
 
+        public static Uri WithAppendedPath(Uri baseUri, string pathSegment)
+        {
+            return new Uri(baseUri._text.TrimEnd('/') + "/" + pathSegment);
+        }
+
         public static Uri FromFile(Java.IO.File file)
         {
             return new Uri("file://" + file.AbsolutePath);

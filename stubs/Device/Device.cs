@@ -29,10 +29,10 @@ static class Device
   install yes|no                     answer the pending install request
   uninstall yes|no                   answer the pending uninstall request
   network wifi <rssi> | network mobile <gsmLevel 0-31> | network none
-  query <uri>                        as another app: rows of a content URI
+  query <uri> [where <selection>]    as another app: rows of a content URI
   insert <uri> Name=Value...         as another app: insert values
-  update <uri> Name=Value...         as another app: update values
-  delete <uri>                       as another app: delete rows
+  update <uri> Name=Value... [where <selection>]  as another app: update values
+  delete <uri> [where <selection>]   as another app: delete rows
   help | quit";
 
     static int Main(string[] args)
@@ -265,7 +265,8 @@ static class Device
         if (uriText == null) return "usage: " + action + " <content uri>" + (action == "insert" || action == "update" ? " Name=Value..." : "");
         var uri = Android.Net.Uri.Parse(uriText);
         var values = new ContentValues();
-        foreach (var pair in pairs)
+        string selection = pairs.SkipWhile(p => p != "where").Any() ? string.Join(" ", pairs.SkipWhile(p => p != "where").Skip(1)) : null;
+        foreach (var pair in pairs.TakeWhile(p => p != "where"))
         {
             int eq = pair.IndexOf('=');
             if (eq <= 0) return "values are Name=Value, not " + pair;
@@ -277,7 +278,7 @@ static class Device
             switch (action)
             {
                 case "query":
-                    using (var cursor = resolver.Query(uri, null, null, null, null))
+                    using (var cursor = resolver.Query(uri, null, selection, null, null))
                     {
                         if (cursor == null) return "no provider for " + uri;
                         var rows = (RowCursor)cursor;
@@ -289,9 +290,9 @@ static class Device
                 case "insert":
                     return "inserted " + resolver.Insert(uri, values);
                 case "update":
-                    return resolver.Update(uri, values, null, null) + " row(s) updated";
+                    return resolver.Update(uri, values, selection, null) + " row(s) updated";
                 default:
-                    return resolver.Delete(uri, null, null) + " row(s) deleted";
+                    return resolver.Delete(uri, selection, null) + " row(s) deleted";
             }
         }
         catch (Exception ex)

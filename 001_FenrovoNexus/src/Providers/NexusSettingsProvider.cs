@@ -74,7 +74,7 @@ namespace Fenrovo.Nexus.Providers
 							sqlDb.Delete(NexusSettingsDatabase.TableSettings,
 							NexusSettingsDatabase.ColSetting + "=" + DatabaseUtils.SqlEscapeString(settingName), null) :
 							sqlDb.Delete(NexusSettingsDatabase.TableSettings,
-							selection + " and " + NexusSettingsDatabase.ColSetting + "=" + DatabaseUtils.SqlEscapeString(settingName),
+							"(" + selection + ") and " + NexusSettingsDatabase.ColSetting + "=" + DatabaseUtils.SqlEscapeString(settingName),
 							selectionArgs);
 					break;
 				default:
@@ -111,7 +111,7 @@ namespace Fenrovo.Nexus.Providers
 
 			if (id > 0)
 			{
-				Android.Net.Uri newUri = ContentUris.WithAppendedId(ContentUri, id);
+				Android.Net.Uri newUri = Android.Net.Uri.WithAppendedPath(ContentUris.WithAppendedId(ContentUri, id), values.GetAsString(ColSettingName));
 				Context.ContentResolver.NotifyChange(newUri, null);
 				return newUri;
 			}
@@ -159,9 +159,7 @@ namespace Fenrovo.Nexus.Providers
 			switch (uriType)
 			{
 				case Settings:
-					// The settings-wide URI ignores selection and selectionArgs and updates every
-					// row.
-					rowsUpdated = sqlDb.Update(NexusSettingsDatabase.TableSettings, values, "", null);
+					rowsUpdated = sqlDb.Update(NexusSettingsDatabase.TableSettings, values, selection, selectionArgs);
 					break;
 				case SettingName:
 					string settingName = uri.LastPathSegment;
@@ -171,7 +169,7 @@ namespace Fenrovo.Nexus.Providers
 							sqlDb.Update(NexusSettingsDatabase.TableSettings, values,
 							NexusSettingsDatabase.ColSetting + "=" + DatabaseUtils.SqlEscapeString(settingName), null) :
 							sqlDb.Update(NexusSettingsDatabase.TableSettings, values,
-							selection + " and " + NexusSettingsDatabase.ColSetting + "=" + DatabaseUtils.SqlEscapeString(settingName),
+							"(" + selection + ") and " + NexusSettingsDatabase.ColSetting + "=" + DatabaseUtils.SqlEscapeString(settingName),
 							selectionArgs);
 					break;
 				default:
