@@ -97,7 +97,7 @@ namespace Android
         // ---- the UI thread, its queue and the task count ----
         static readonly object Gate = new object();
         static readonly Queue<Action> UiQueue = new Queue<Action>();
-        static int _tasks, _queued;
+        static int _tasks, _queued, _fresh;
         static Thread UiThread;
         public static readonly CountingScheduler Scheduler = new CountingScheduler();
 
@@ -105,7 +105,7 @@ namespace Android
 
         public static void TaskStarted()
         {
-            lock (Gate) { _tasks++; _queued++; }
+            lock (Gate) { _tasks++; _queued++; _fresh++; }
         }
 
         public static void TaskRunning()
@@ -144,8 +144,14 @@ namespace Android
         public static void Drain()
         {
             lock (Gate)
+            {
                 while (_queued > 0)
                     Monitor.Wait(Gate, 100);
+                // a task just started runs until its first post to the UI thread (or its end) before the next action
+                if (_fresh > 0 && _tasks > 0 && UiQueue.Count == 0)
+                    Monitor.Wait(Gate, 500);
+                _fresh = 0;
+            }
             while (true)
             {
                 Action next;
