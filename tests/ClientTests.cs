@@ -161,7 +161,6 @@ namespace Nexus.Tests
             Assert.Equal(200, code);
             Assert.NotNull(answer);
         }
-    
 
         /// <summary>
         /// A sync of ClientLogic on an application folder against a server that answers with reply.
