@@ -265,7 +265,8 @@ static class Device
         if (uriText == null) return "usage: " + action + " <content uri>" + (action == "insert" || action == "update" ? " Name=Value..." : "");
         var uri = Android.Net.Uri.Parse(uriText);
         var values = new ContentValues();
-        string selection = pairs.SkipWhile(p => p != "where").Any() ? string.Join(" ", pairs.SkipWhile(p => p != "where").Skip(1)) : null;
+        var where = pairs.SkipWhile(p => p != "where").ToList();
+        string selection = where.Count > 0 ? string.Join(" ", where.Skip(1)) : null;
         foreach (var pair in pairs.TakeWhile(p => p != "where"))
         {
             int eq = pair.IndexOf('=');
