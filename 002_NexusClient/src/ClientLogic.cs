@@ -244,7 +244,7 @@ namespace Nexus.Client
 		                    }
 		                    
 		                    if (m_bFirstMessage && currentExecCmd != null)
-		                            m_aCmdsOut.Add(new AlertCommand(++cmdId, AlertCode.ALERT_104_READY_TO_SYNC));
+		                            m_aCmdsOut.Add(new AlertCommand(++cmdId, AlertCode.EXEC_READY_TO_SYNC));
 		                    else
 		                        m_aCmdsOut.Add(new AlertCommand(++cmdId, AlertCode.DB_READY_TO_SYNC));
 		                }
@@ -433,14 +433,14 @@ namespace Nexus.Client
         {
             m_oClientApp.UpdateProgress ("", 100, 0);
             
-            if (c.AlertCode == AlertCode.ALERT_104_READY_TO_SYNC && (s.Status == (int)HttpStatusCodes.FOUND))
+            if (c.AlertCode == AlertCode.EXEC_READY_TO_SYNC && (s.Status == (int)HttpStatusCodes.FOUND))
             {
                 m_oClientApp.LastSync = m_oClientApp.NextSync;
                 m_currentState = ClientState.DONE;
                 return;
             }
 
-            if (c.AlertCode == AlertCode.DB_READY_TO_SYNC || c.AlertCode == AlertCode.ALERT_104_READY_TO_SYNC)
+            if (c.AlertCode == AlertCode.DB_READY_TO_SYNC || c.AlertCode == AlertCode.EXEC_READY_TO_SYNC)
             {
                 if (m_currentState == ClientState.SYNC && s.Status == (int)HttpStatusCodes.TEMPORARY_REDIRECT)
                 {

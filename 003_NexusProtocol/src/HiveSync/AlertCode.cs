@@ -8,7 +8,7 @@ namespace Nexus.Protocol.HiveSync
 		/// </summary>
 		DISPLAY = 100,
 		DB_READY_TO_SYNC = 101,
-		ALERT_104_READY_TO_SYNC = 104,
+		EXEC_READY_TO_SYNC = 104,
 
 		TWO_WAY = 200,
 		SLOW = 201,

@@ -68,7 +68,7 @@ namespace Nexus.Protocol.HiveSync
 
 		// data-block types, above 240 as BinDocument reads them
 		public const byte TYPE_UNSIGNED_BYTE			= 0xF1;
-		public const byte TYPE_BOOLEAN_FALSE			= 0xF2;
+		public const byte TYPE_BOOLEAN					= 0xF2;
 		public const byte TYPE_CHAR						= 0xF3;
 		public const byte TYPE_UNSIGNED_SHORT			= 0xF4;
 		public const byte TYPE_UNSIGNED_INT				= 0xF5;

@@ -64,7 +64,7 @@ namespace Nexus.Protocol.HiveSync
         public SyncHeader(DOMOperationBase helper, IElement syncHeaderElement)
             : this(Util.extractVerProto(helper, syncHeaderElement, true), Util.extractSessionID(helper, syncHeaderElement, true), Util.extractMessageID(helper, syncHeaderElement, true), 
             Util.extractAppName(helper, syncHeaderElement, false), Util.extractAppVer(helper, syncHeaderElement, false), Util.extractSessionURI(helper, syncHeaderElement, false), Util.extractMaxRespSize(helper, syncHeaderElement, false),
-            Util.extractCred(helper, syncHeaderElement, false), Util.extractDevTyp(helper, syncHeaderElement, false), Util.extractClientVersion(helper, syncHeaderElement, true), 
+            Util.extractCred(helper, syncHeaderElement, false), Util.extractPlatform(helper, syncHeaderElement, false), Util.extractClientVersion(helper, syncHeaderElement, true), 
             Util.extractDeviceID(helper, syncHeaderElement, false), Util.extractDeviceModel(helper, syncHeaderElement, false), Util.extractDeviceSN(helper, syncHeaderElement, false)){}
         #region Properties
         /// <summary>

@@ -254,7 +254,7 @@ namespace Nexus.Protocol.HiveSync {
 			return helper.extractElementShort(eParent, "RefID", bElementIsRequired, 0);
 		}
 
-		public static string extractDevTyp(DOMOperationBase helper, IElement eParent, bool bElementIsRequired) {
+		public static string extractPlatform(DOMOperationBase helper, IElement eParent, bool bElementIsRequired) {
 			string s = helper.extractElementText(eParent, "Platform", bElementIsRequired);
 			return s;
 		}

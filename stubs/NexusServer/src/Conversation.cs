@@ -146,11 +146,11 @@ namespace Nexus.Server
 
 		private StatusCommand Alert(Session s, SyncHeader h, AlertCommand c)
 		{
-			if (c.AlertCode != AlertCode.DB_READY_TO_SYNC && c.AlertCode != AlertCode.ALERT_104_READY_TO_SYNC)
+			if (c.AlertCode != AlertCode.DB_READY_TO_SYNC && c.AlertCode != AlertCode.EXEC_READY_TO_SYNC)
 				throw new UnexpectedCommandException("Alert code " + (int)c.AlertCode + " is not handled");
 
 			// a new conversation: what the client asks for is read from its header
-			if (s.Mode == SessionMode.None || s.Done || c.AlertCode == AlertCode.ALERT_104_READY_TO_SYNC)
+			if (s.Mode == SessionMode.None || s.Done || c.AlertCode == AlertCode.EXEC_READY_TO_SYNC)
 			{
 				string strApp = h.AppName ?? "";
 				int iCmd = strApp.LastIndexOf('\\');
@@ -158,7 +158,7 @@ namespace Nexus.Server
 				s.Steps.Clear();
 				s.Pending.Clear();
 				s.Command = null;
-				if (c.AlertCode == AlertCode.ALERT_104_READY_TO_SYNC)
+				if (c.AlertCode == AlertCode.EXEC_READY_TO_SYNC)
 				{
 					if (iCmd < 0 || iCmd == strApp.Length - 1)
 						throw new UnexpectedCommandException("Alert 104 needs AppName ending in \\<command>");

@@ -73,7 +73,7 @@ namespace Nexus.Protocol.HiveSync.Codecs.Binary
 								i++;
 								break;
 								//boolean
-							case Constants.TYPE_BOOLEAN_FALSE:
+							case Constants.TYPE_BOOLEAN:
 								tmpRef.Data = (data[i + 1] == 'Y' ? "Y" : "N");
 								i++;
 								break;
@@ -123,13 +123,13 @@ namespace Nexus.Protocol.HiveSync.Codecs.Binary
 			return i;
 		}
 
-		private int ReadBytes(byte[] array, Stream fuckedUpStream, int count)
+		private int ReadBytes(byte[] array, Stream stream, int count)
 		{
 			int remaining = count;
 			int total = 0;
 			do
 			{
-				int read = fuckedUpStream.Read(array, total, remaining);
+				int read = stream.Read(array, total, remaining);
 				if (read == 0)
 				{
 					throw new DOMException("The stream ended before the element's data");
@@ -208,7 +208,7 @@ namespace Nexus.Protocol.HiveSync.Codecs.Binary
 								i++;
 								break;
 							//boolean
-							case Constants.TYPE_BOOLEAN_FALSE:
+							case Constants.TYPE_BOOLEAN:
 								tmpRef.Data = (stream.ReadByte() == 'Y' ? "Y" : "N");
 								i++;
 								break;

@@ -159,7 +159,7 @@ namespace Nexus.Protocol.HiveSync.Codecs.Binary
 			}
 			else if (type.Equals(typeof(bool)))
 			{
-				ms.WriteByte(Constants.TYPE_BOOLEAN_FALSE);
+				ms.WriteByte(Constants.TYPE_BOOLEAN);
 				ms.WriteByte(((bool)oContent) == true ? (byte)'Y' : (byte)'N');
 			}
 			else if (type.Equals(typeof(char)))
