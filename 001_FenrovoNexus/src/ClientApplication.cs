@@ -742,7 +742,7 @@ namespace Fenrovo.Nexus
             }
             // Server error codes appear in the message in parentheses, e.g. "(12)"; the code is
             // matched ordinally to detect a required client update.
-            if (e.Message.IndexOf (String.Format ("({0})",(short)((int)ErrorResponse.ClientUpdateNeeded)), StringComparison.Ordinal) != -1) {
+            if (e.Message.IndexOf (String.Format ("({0})", (int)ErrorResponse.ClientUpdateNeeded), StringComparison.Ordinal) != -1) {
                 this._ui.ShowError (Resource.String.UpdateInProgress);
                 return;
             }

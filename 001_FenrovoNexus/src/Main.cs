@@ -244,7 +244,6 @@ namespace Fenrovo.Nexus
         public override bool OnTouchEvent(MotionEvent e)
         {
             if (e.Action == MotionEventActions.Down
-                || e.Action == MotionEventActions.Down
                 || e.Action == MotionEventActions.Up
                 || e.Action == MotionEventActions.Outside)
             {
@@ -961,10 +960,9 @@ namespace Fenrovo.Nexus
 
         internal static void UpdateNexusSetting(string setting, string value)
         {
-            int rows = 0;
             ContentValues cv = new ContentValues();
             cv.Put("SettingValue", value);
-            rows = Application.Context.ContentResolver.Update(Android.Net.Uri.Parse(NexusSettingsContentProvider.ContentUri + "/2" + "/" + setting), cv, null, null);
+            int rows = Application.Context.ContentResolver.Update(Android.Net.Uri.Parse(NexusSettingsContentProvider.ContentUri + "/2" + "/" + setting), cv, null, null);
             if (rows <= 0)
             {
                 cv.Put("SettingName", setting);
@@ -1472,7 +1470,7 @@ namespace Fenrovo.Nexus
                     outbytes = "??";
                     break;
             }
-            return string.Format(format, (object)outbytes);
+            return string.Format(format, outbytes);
         }
 
         public void BytesSent(long sent)

@@ -41,7 +41,7 @@ namespace Nexus.Client
         private bool _sameStructure;
 	    private bool _sameApplication;
 	    private bool _syncAndRefresh;
-		private const string m_strContentType = "application/vnd.hivesync.bin";
+		private const string m_strContentType = Constants.MIMETYPE_HIVESYNC_BIN;
 		private readonly CommandList m_aCmdsOut;
 		private readonly CommandList m_aCmdsIn;
 
@@ -800,11 +800,7 @@ namespace Nexus.Client
                 if (!r.HasMoreData)
                 {
                     fti.Close();
-                    String folder = string.Empty;
-                    {
-                        folder = m_oClientApp.ApplicationFolder;
-                    }
-                    fti.MoveTo(System.IO.Path.Combine(folder, c.Meta.Type));
+                    fti.MoveTo(System.IO.Path.Combine(m_oClientApp.ApplicationFolder, c.Meta.Type));
                     fti = null;
                 }
             }
@@ -1136,7 +1132,7 @@ namespace Nexus.Client
 
         private static bool IsSyncMode(SyncType t, SyncType f)
         {
-            return (int)f == (byte)(t & f);
+            return (t & f) == f;
         }
 
         private static bool IsInsideFolder(string folder, string path)

@@ -130,14 +130,7 @@ namespace Nexus.Protocol
 		{
 			if (_oFS != null)
 			{
-				if (_oFS.CanWrite)
-				{
-					_oFS.Close();
-				}
-				else
-				{
-					_oFS.Close();
-				}
+				_oFS.Close();
 				_oFS = null;
 			}
 		}

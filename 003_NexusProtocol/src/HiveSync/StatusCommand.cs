@@ -49,9 +49,9 @@ namespace Nexus.Protocol.HiveSync
         /// <param name="stream">Output stream</param>
         public override void ToStream(DOMOperationBase helper, Stream stream)
         {
-            // A 0 flag opens the Status element and a 1 flag closes it. The children in between
-            // are written in a fixed order: RefID, Code, Desc.
-            helper.elementRepresentation(stream, this.Name, 0);
+            // The children between the Status element's start and end are written in a fixed
+            // order: RefID, Code, Desc.
+            helper.elementRepresentation(stream, this.Name, DOMOperationBase.START);
             // m_cmdid is written as RefID. When parsing, the same slot is filled from the command
             // reference, not a command id.
             new NamedValue("RefID", m_cmdid).ToStream(helper, stream);
@@ -59,7 +59,7 @@ namespace Nexus.Protocol.HiveSync
             // SESSION_EXPIRED, are also sent.
             new NamedValue("Code", m_iStatus).ToStream(helper, stream);
             new NamedValue("Desc", m_strDesc).ToStream(helper, stream);
-            helper.elementRepresentation(stream, this.Name, 1);
+            helper.elementRepresentation(stream, this.Name, DOMOperationBase.END);
         }
         #region Properties
         /// <summary>

@@ -47,14 +47,13 @@ namespace Nexus.Protocol.HiveSync
         /// <param name="stream">Output stream</param>
         public override void ToStream(DOMOperationBase helper, Stream stream)
         {
-            // The element is opened with CmdID first and then the optional Meta, and closed with
-            // flag 1.
-            helper.elementRepresentation(stream, this.Name, 0);
+            // The element is opened with CmdID first and then the optional Meta.
+            helper.elementRepresentation(stream, this.Name, DOMOperationBase.START);
             new NamedValue("CmdID", m_cmdid).ToStream(helper, stream);
             // A null Meta is skipped, so a Sync with only a CmdID is valid output.
             if (m_meta != null)
                 m_meta.ToStream(helper, stream);
-            helper.elementRepresentation(stream, this.Name, 1);
+            helper.elementRepresentation(stream, this.Name, DOMOperationBase.END);
         }
 	}
 }

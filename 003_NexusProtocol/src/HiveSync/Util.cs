@@ -246,8 +246,7 @@ namespace Nexus.Protocol.HiveSync {
 		}
 
 		public static string extractMessageRef(DOMOperationBase helper, IElement eParent, bool bElementIsRequired) {
-			string s = helper.extractElementText(eParent, "MsgRefID", bElementIsRequired);
-			return s;
+			return helper.extractElementText(eParent, "MsgRefID", bElementIsRequired);
 		}
 
 		public static short extractCommandRef(DOMOperationBase helper, IElement eParent, bool bElementIsRequired) {
@@ -255,8 +254,7 @@ namespace Nexus.Protocol.HiveSync {
 		}
 
 		public static string extractPlatform(DOMOperationBase helper, IElement eParent, bool bElementIsRequired) {
-			string s = helper.extractElementText(eParent, "Platform", bElementIsRequired);
-			return s;
+			return helper.extractElementText(eParent, "Platform", bElementIsRequired);
 		}
 
 		public static DateTime extractLast(DOMOperationBase helper, IElement eParent, bool bElementIsRequired) {
@@ -330,7 +328,7 @@ namespace Nexus.Protocol.HiveSync {
 
 		public static short extractStatusCode(DOMOperationBase helper, IElement eParent, bool bElementIsRequired) {
 			// A missing Code defaults to 200, so an absent status is treated as success.
-			return helper.extractElementShort(eParent, "Code", bElementIsRequired, 200);
+			return helper.extractElementShort(eParent, "Code", bElementIsRequired, StatusCode.OK);
 		}
 
 		public static string extractStatusDesc(DOMOperationBase helper, IElement eParent, bool bElementIsRequired) {
@@ -345,8 +343,7 @@ namespace Nexus.Protocol.HiveSync {
 		}
 
 		public static string extractName(DOMOperationBase helper, IElement eParent, bool bElementIsRequired) {
-			string s = helper.extractElementText(eParent, "Name", bElementIsRequired);
-			return s;
+			return helper.extractElementText(eParent, "Name", bElementIsRequired);
 		}
 
 		public static bool extractMoreData(DOMOperationBase helper, IElement eParent, bool bElementIsRequired) {
