@@ -586,14 +586,14 @@ namespace Fenrovo.Nexus
                             case ReqClientAction.INSERT:
                                 // The data is copied before the update so the insert fallback gets
                                 // its own array.
-                                byte[] bitmp = new byte[item.Data.Value.Count()];
-                                item.Data.Value.CopyTo(bitmp, 0);
+                                byte[] dataCopy = new byte[item.Data.Value.Count()];
+                                item.Data.Value.CopyTo(dataCopy, 0);
                                 // An update that touches zero rows means the LUID has no row here,
                                 // so the item is inserted instead and its new LUID is reported
                                 // back with the original GUID.
                                 if (SqlHelperInstance.ExecuteUpdate(tableName, item.Data.Value, item.Meta.LUID) == 0) {
                                    Meta newMeta = new Meta();
-                                        Int32 ret = SqlHelperInstance.ExecuteInsert(tableName, bitmp);
+                                        Int32 ret = SqlHelperInstance.ExecuteInsert(tableName, dataCopy);
                                         // An insert result of -1 is replaced by the row id read
                                         // from the prepared last-insert command, which must run on
                                         // the same connection inside this transaction.

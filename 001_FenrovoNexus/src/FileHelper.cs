@@ -32,18 +32,18 @@ namespace Fenrovo.Nexus
 					}
 
 					var primaryDirs = primaryPath.Split(File.SeparatorChar);
-					var securedDirs = sdCardPath.Split(File.SeparatorChar);
+					var sdCardDirs = sdCardPath.Split(File.SeparatorChar);
 
 					_finalRoot = primaryPath;
 
 					// Takes the first segments of the app's external files path, as many as the
 					// primary path has, so "/storage/emulated/0" and
 					// "/storage/sdcard1/Android/data/x/files" give "/storage/sdcard1".
-					if (primaryDirs.Length > 0 && securedDirs.Length >= primaryDirs.Length)
+					if (primaryDirs.Length > 0 && sdCardDirs.Length >= primaryDirs.Length)
 					{
 						for (var i = 0; i < primaryDirs.Length; i++)
 						{
-							primaryDirs[i] = securedDirs[i];
+							primaryDirs[i] = sdCardDirs[i];
 						}
 
 						_finalRoot = string.Join(File.Separator, primaryDirs);

@@ -48,11 +48,11 @@ namespace Fenrovo.Nexus
         private TextView _lblsent;
         private TextView _lblreceived;
         private TextView _lblRssi;
-        private AlertDialog _deleteAlert;
+        private AlertDialog _deleteAppAlert;
         private AlertDialog _sendAlert;
         private AlertDialog _messageAlert;
-        private AlertDialog _deleteAlert2;
-        private AlertDialog _deleteAlert3;
+        private AlertDialog _deleteAppConfirmAlert;
+        private AlertDialog _deleteDbAlert;
         private Button _syncButton;
         private ProgressBar _pBar;
         private Spinner _cmbServerConnections;
@@ -211,26 +211,26 @@ namespace Fenrovo.Nexus
                 return;
 
             _cmbServerConnections.SetPadding(0, 0, 0, 0);
-            var p2 = new RelativeLayout.LayoutParams(_cmbServerConnections.LayoutParameters);
-            p2.SetMargins(0, 0, 0, 0);
-            _cmbServerConnections.LayoutParameters = p2;
+            var layoutParams = new RelativeLayout.LayoutParams(_cmbServerConnections.LayoutParameters);
+            layoutParams.SetMargins(0, 0, 0, 0);
+            _cmbServerConnections.LayoutParameters = layoutParams;
             _cmbServerConnections.Visibility = ViewStates.Gone;
 
             _syncButton.SetPadding(0, 0, 0, 0);
-            p2 = new RelativeLayout.LayoutParams(_syncButton.LayoutParameters);
-            p2.SetMargins(0, 0, 0, 0);
-            _syncButton.LayoutParameters = p2;
+            layoutParams = new RelativeLayout.LayoutParams(_syncButton.LayoutParameters);
+            layoutParams.SetMargins(0, 0, 0, 0);
+            _syncButton.LayoutParameters = layoutParams;
             _syncButton.Visibility = ViewStates.Gone;
 
             _availableConnections.SetPadding(0, 0, 0, 0);
-            p2 = new RelativeLayout.LayoutParams(_availableConnections.LayoutParameters);
-            p2.SetMargins(0, 0, 0, 0);
-            _availableConnections.LayoutParameters = p2;
+            layoutParams = new RelativeLayout.LayoutParams(_availableConnections.LayoutParameters);
+            layoutParams.SetMargins(0, 0, 0, 0);
+            _availableConnections.LayoutParameters = layoutParams;
             _availableConnections.Visibility = ViewStates.Gone;
 
-            p2 = new RelativeLayout.LayoutParams(_pBar.LayoutParameters);
-            p2.AddRule(LayoutRules.AlignParentTop, _pBar.Id);
-            _pBar.LayoutParameters = p2;
+            layoutParams = new RelativeLayout.LayoutParams(_pBar.LayoutParameters);
+            layoutParams.AddRule(LayoutRules.AlignParentTop, _pBar.Id);
+            _pBar.LayoutParameters = layoutParams;
 
             if (IsTaskRunning)
                 return;
@@ -343,12 +343,12 @@ namespace Fenrovo.Nexus
 
                     if (_sendAlert != null && _sendAlert.IsShowing)
                         _sendAlert.Dismiss();
-                    if (_deleteAlert != null && _deleteAlert.IsShowing)
-                        _deleteAlert.Dismiss();
-                    if (_deleteAlert2 != null && _deleteAlert2.IsShowing)
-                        _deleteAlert2.Dismiss();
-                    if (_deleteAlert3 != null && _deleteAlert3.IsShowing)
-                        _deleteAlert3.Dismiss();
+                    if (_deleteAppAlert != null && _deleteAppAlert.IsShowing)
+                        _deleteAppAlert.Dismiss();
+                    if (_deleteAppConfirmAlert != null && _deleteAppConfirmAlert.IsShowing)
+                        _deleteAppConfirmAlert.Dismiss();
+                    if (_deleteDbAlert != null && _deleteDbAlert.IsShowing)
+                        _deleteDbAlert.Dismiss();
                     if (_messageAlert != null && _messageAlert.IsShowing)
                         _messageAlert.Dismiss();
 
@@ -470,8 +470,8 @@ namespace Fenrovo.Nexus
             switch (item.ItemId)
             {
                 case Resource.Id.menu_importCfg:
-                    var confimMsg = Resources.GetString(Resource.String.ConfigConfirmationMsg);
-                    ShowConfirm(confimMsg, () =>
+                    var confirmMsg = Resources.GetString(Resource.String.ConfigConfirmationMsg);
+                    ShowConfirm(confirmMsg, () =>
                     {
                         if (ClientSettings.ImportConfig(out var exc))
                         {
@@ -553,20 +553,20 @@ namespace Fenrovo.Nexus
                     _syncButton.Click -= SyncButtonClick;
                 }
 
-                if (_deleteAlert != null)
+                if (_deleteAppAlert != null)
                 {
-                    _deleteAlert.Dispose();
-                    _deleteAlert = null;
+                    _deleteAppAlert.Dispose();
+                    _deleteAppAlert = null;
                 }
-                if (_deleteAlert2 != null)
+                if (_deleteAppConfirmAlert != null)
                 {
-                    _deleteAlert2.Dispose();
-                    _deleteAlert2 = null;
+                    _deleteAppConfirmAlert.Dispose();
+                    _deleteAppConfirmAlert = null;
                 }
-                if (_deleteAlert3 != null)
+                if (_deleteDbAlert != null)
                 {
-                    _deleteAlert3.Dispose();
-                    _deleteAlert3 = null;
+                    _deleteDbAlert.Dispose();
+                    _deleteDbAlert = null;
                 }
                 if (_sendAlert != null)
                 {
@@ -1143,29 +1143,29 @@ namespace Fenrovo.Nexus
 
         private void ConfigureAlerts()
         {
-            _deleteAlert = new AlertDialog.Builder(this).Create();
-            _deleteAlert.SetTitle("");
-            _deleteAlert.SetMessage(Resources.GetString(Resource.String.DeleteConfirmationMessage));
-            _deleteAlert.SetButton(Resources.GetString(Resource.String.Yes), DeleteConnectionClick);
-            _deleteAlert.SetButton2(Resources.GetString(Resource.String.No), DeleteConnectionClick);
-            _deleteAlert.SetCancelable(false);
-            _deleteAlert.SetCanceledOnTouchOutside(false);
+            _deleteAppAlert = new AlertDialog.Builder(this).Create();
+            _deleteAppAlert.SetTitle("");
+            _deleteAppAlert.SetMessage(Resources.GetString(Resource.String.DeleteConfirmationMessage));
+            _deleteAppAlert.SetButton(Resources.GetString(Resource.String.Yes), DeleteAppClick);
+            _deleteAppAlert.SetButton2(Resources.GetString(Resource.String.No), DeleteAppClick);
+            _deleteAppAlert.SetCancelable(false);
+            _deleteAppAlert.SetCanceledOnTouchOutside(false);
 
-            _deleteAlert2 = new AlertDialog.Builder(this).Create();
-            _deleteAlert2.SetTitle("");
-            _deleteAlert2.SetMessage(Resources.GetString(Resource.String.DeleteConfirmationMessage2));
-            _deleteAlert2.SetButton(Resources.GetString(Resource.String.Yes), DeleteConnection2Click);
-            _deleteAlert2.SetButton2(Resources.GetString(Resource.String.No), DeleteConnection2Click);
-            _deleteAlert2.SetCancelable(false);
-            _deleteAlert2.SetCanceledOnTouchOutside(false);
+            _deleteAppConfirmAlert = new AlertDialog.Builder(this).Create();
+            _deleteAppConfirmAlert.SetTitle("");
+            _deleteAppConfirmAlert.SetMessage(Resources.GetString(Resource.String.DeleteConfirmationMessage2));
+            _deleteAppConfirmAlert.SetButton(Resources.GetString(Resource.String.Yes), DeleteAppConfirmClick);
+            _deleteAppConfirmAlert.SetButton2(Resources.GetString(Resource.String.No), DeleteAppConfirmClick);
+            _deleteAppConfirmAlert.SetCancelable(false);
+            _deleteAppConfirmAlert.SetCanceledOnTouchOutside(false);
 
-            _deleteAlert3 = new AlertDialog.Builder(this).Create();
-            _deleteAlert3.SetTitle("");
-            _deleteAlert3.SetMessage(Resources.GetString(Resource.String.DeleteConfirmationMessage2));
-            _deleteAlert3.SetButton(Resources.GetString(Resource.String.Yes), DeleteDbClick);
-            _deleteAlert3.SetButton2(Resources.GetString(Resource.String.No), DeleteDbClick);
-            _deleteAlert3.SetCancelable(false);
-            _deleteAlert3.SetCanceledOnTouchOutside(false);
+            _deleteDbAlert = new AlertDialog.Builder(this).Create();
+            _deleteDbAlert.SetTitle("");
+            _deleteDbAlert.SetMessage(Resources.GetString(Resource.String.DeleteConfirmationMessage2));
+            _deleteDbAlert.SetButton(Resources.GetString(Resource.String.Yes), DeleteDbClick);
+            _deleteDbAlert.SetButton2(Resources.GetString(Resource.String.No), DeleteDbClick);
+            _deleteDbAlert.SetCancelable(false);
+            _deleteDbAlert.SetCanceledOnTouchOutside(false);
 
             _sendAlert = new AlertDialog.Builder(this).Create();
             _sendAlert.SetTitle("");
@@ -1213,13 +1213,13 @@ namespace Fenrovo.Nexus
         private void DeleteApp()
         {
             _syncButton.Enabled = false;
-            _deleteAlert.Show();
+            _deleteAppAlert.Show();
         }
 
         private void DeleteDb()
         {
             _syncButton.Enabled = false;
-            _deleteAlert3.Show();
+            _deleteDbAlert.Show();
         }
 
         private void SendDb()
@@ -1270,11 +1270,11 @@ namespace Fenrovo.Nexus
             }
         }
 
-        private void DeleteConnectionClick(object sender, DialogClickEventArgs args)
+        private void DeleteAppClick(object sender, DialogClickEventArgs args)
         {
             if (args.Which == (int)DialogButtonType.Positive)//Yes
             {
-                _deleteAlert2.Show();
+                _deleteAppConfirmAlert.Show();
             }
             else
             {
@@ -1295,7 +1295,7 @@ namespace Fenrovo.Nexus
             }
         }
 
-        private void DeleteConnection2Click(object sender, DialogClickEventArgs args)
+        private void DeleteAppConfirmClick(object sender, DialogClickEventArgs args)
         {
             _syncButton.Enabled = true;
 
@@ -1331,12 +1331,12 @@ namespace Fenrovo.Nexus
                 return;
             }
 
-            var db = new Java.IO.File(_logic.ContextFullFileName.Replace("\\", "/"));
-            if (db.Exists())
+            var contextFile = new Java.IO.File(_logic.ContextFullFileName.Replace("\\", "/"));
+            if (contextFile.Exists())
             {
-                db.Delete();
+                contextFile.Delete();
             }
-            db.Dispose(); db = null;
+            contextFile.Dispose();
 
             _logic = new ClientLogic(new ClientApplication(this, this.ApplicationContext));
             _logic.m_oClientApp.BackupDatabase();
