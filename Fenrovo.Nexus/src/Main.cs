@@ -909,9 +909,9 @@ namespace Fenrovo.Nexus
             if (!string.IsNullOrEmpty(ClientSettings.CurrentSettings.MobileApp))
             {
                 ActivityManager manager = (ActivityManager)GetSystemService(ActivityService);
-                ActivityManager.RunningTaskInfo info = manager.GetRunningTasks(100).FirstOrDefault(info1 =>
+                ActivityManager.RunningTaskInfo info = manager.GetRunningTasks(100).FirstOrDefault(task =>
                 {
-                    return info1.TopActivity.PackageName == ClientSettings.AppWithName(ClientSettings.CurrentSettings.MobileApp).Package;
+                    return task.TopActivity.PackageName == ClientSettings.AppWithName(ClientSettings.CurrentSettings.MobileApp).Package;
                 });
                 isAppRunning = info != null;
             }

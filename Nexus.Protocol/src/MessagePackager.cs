@@ -57,11 +57,11 @@ namespace Nexus.Protocol
         {
             string sCharset = "UTF8";
 
-            string[] params1 = contentType.Split(";".ToCharArray());
-            for (int i = 1; i < params1.Length; i++)
+            string[] parameters = contentType.Split(";".ToCharArray());
+            for (int i = 1; i < parameters.Length; i++)
             {
-                if (params1[i].Trim().StartsWith("charset=", StringComparison.OrdinalIgnoreCase))
-                    sCharset = params1[i].Trim().Substring(8);
+                if (parameters[i].Trim().StartsWith("charset=", StringComparison.OrdinalIgnoreCase))
+                    sCharset = parameters[i].Trim().Substring(8);
             }
 
             if (_codePageMapping[sCharset] == null)
