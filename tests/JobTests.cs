@@ -8,7 +8,7 @@ using Xunit;
 namespace Nexus.Tests
 {
     /// <summary>
-    /// The jobs of shared/jobs.md as their users do them: the device stand-in launches Main (one device
+    /// What the app does, as its users do it: the device stand-in launches Main (one device
     /// folder, and so one HOME, a run) and talks to the sync server stand-in on 127.0.0.1.
     /// </summary>
     public class JobTests : IClassFixture<JobTests.Server>
