@@ -110,7 +110,7 @@ namespace Nexus.Protocol.HiveSync.Codecs.Binary
 
 		//
 		//what start-tag/end-tag/compact-tag prefix to be used for the given element. 
-		//iType can be e_START, e_END, or e_COMPACT
+		//iHow is Constants.ELEMENT_START, ELEMENT_END or ELEMENT_COMPACT
 		public override void elementRepresentation(Stream ms, String strElementName, int iHow)
 		{
 			//build the tag from its name
